@@ -279,6 +279,7 @@ namespace Calbelio.Launcher
             try
             {
                 config = await remote.Config();
+                Data.AssetRoots = config.assetRoots;
                 Event("config", ConfigView());
             }
             catch (Exception ex)
