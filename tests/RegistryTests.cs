@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Calbelio.Launcher;
@@ -38,6 +40,49 @@ public class RegistryTests
         Assert.Equal((2, 1), (result.PakCount, result.VerifiedPakCount));
         Assert.StartsWith("pakchunk1-Broken.pak: Хеш индекса", Assert.Single(result.Errors));
         Assert.Single(result.Registries);
+    }
+
+    [Fact]
+    public void ExtractInflatesAZlibEntry()
+    {
+        using var box = new Sandbox();
+        var game = box.Game();
+        byte[] registry = GameStandIn.Registry(), packed;
+        using (var m = new MemoryStream())
+        {
+            using (var z = new ZLibStream(m, CompressionLevel.Optimal, true)) z.Write(registry);
+            packed = m.ToArray();
+        }
+        File.Delete(Path.Combine(game.Paks, "pakchunk0-WindowsNoEditor.pak"));
+        ZlibPak(Path.Combine(game.Paks, "pakchunk0-WindowsNoEditor.pak"), registry, packed);
+        var result = RegistryReader.Extract(game.Exe, game.Paks, Path.Combine(box.Dir, "out"));
+        Assert.Empty(result.Errors);
+        Assert.Equal(registry, File.ReadAllBytes(Path.Combine(box.Dir, "out", Assert.Single(result.Registries).File)));
+    }
+
+    /// <summary>A version-11 archive like RegistryPak's, its one entry stored as a single zlib block.</summary>
+    static void ZlibPak(string file, byte[] raw, byte[] packed)
+    {
+        static void FString(BinaryWriter w, string s) { w.Write(s.Length + 1); w.Write(Encoding.ASCII.GetBytes(s + "\0")); }
+        static byte[] Bytes(Action<BinaryWriter> write) { using var m = new MemoryStream(); using (var w = new BinaryWriter(m)) write(w); return m.ToArray(); }
+        long header = 53 + 4 + 16;
+        var directory = Bytes(w => { w.Write(1); FString(w, "/"); w.Write(1); FString(w, "AssetRegistry.bin"); w.Write(0); });
+        var index = Bytes(w =>
+        {
+            FString(w, "../../../SCUM/"); w.Write(1); w.Write(0UL); w.Write(0); w.Write(1);
+            w.Write(header + packed.Length); w.Write((long)directory.Length); w.Write(SHA1.HashData(directory));
+            // Offset, raw and stored sizes in 32 bits, method 1, one block of 64 KiB.
+            w.Write(16); w.Write((1u << 31) | (1u << 30) | (1u << 29) | (1u << 23) | (1u << 6) | 32u); w.Write(0u); w.Write((uint)raw.Length); w.Write((uint)packed.Length);
+            w.Write(0);
+        });
+        using var x = new BinaryWriter(File.Create(file));
+        x.Write(0L); x.Write((long)packed.Length); x.Write((long)raw.Length); x.Write(1); x.Write(SHA1.HashData(packed));
+        x.Write(1); x.Write(header); x.Write(header + packed.Length); x.Write((byte)0); x.Write(65536);
+        x.Write(packed); x.Write(directory);
+        long indexOffset = x.BaseStream.Position;
+        x.Write(index);
+        x.Write(new byte[17]); x.Write(0x5A6F12E1); x.Write(11); x.Write(indexOffset); x.Write((long)index.Length); x.Write(SHA1.HashData(index));
+        x.Write(Encoding.ASCII.GetBytes("Zlib").Concat(new byte[160 - 4]).ToArray());
     }
 
     static RegistryDelta Delta(string objectPath)
