@@ -36,6 +36,8 @@ public sealed class Sandbox : IDisposable
     /// <summary>Writes the files into a fresh staging folder and returns the state they make.</summary>
     public (string stage, InstalledState state) Stage(string version, params (string name, string text)[] files)
     {
+        // Journal folders are ordered by their millisecond timestamp; two commits must not share one.
+        Thread.Sleep(2);
         string stage = Directory.CreateDirectory(Path.Combine(Dir, "stage-" + Guid.NewGuid().ToString("N"))).FullName;
         var state = new InstalledState { subfolder = true, version = version, steamBuildId = GameStandIn.BuildId, files = new() };
         foreach (var (name, text) in files)

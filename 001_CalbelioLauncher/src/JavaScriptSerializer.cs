@@ -11,7 +11,10 @@ public sealed class JavaScriptSerializer
     public int MaxJsonLength = 2097152;
     public int RecursionLimit = 100;
 
-    JsonSerializerOptions Options() => new() { IncludeFields = true, PropertyNameCaseInsensitive = true, MaxDepth = RecursionLimit };
+    JsonSerializerOptions options;
+
+    // Made on first use, after the limits were set, and kept: the options cache type metadata.
+    JsonSerializerOptions Options() => options ??= new() { IncludeFields = true, PropertyNameCaseInsensitive = true, MaxDepth = RecursionLimit };
 
     public string Serialize(object value)
     {
