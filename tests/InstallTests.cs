@@ -5,15 +5,20 @@ public class InstallTests
 {
     const string A = "pakchunk100-CalbelioMap_P.pak", B = "pakchunk101-CalbelioItems_P.pak";
 
-    static UpdateService Service(GameInstall game) => new(game, null, null);
+    /// <summary>Release 1.0.0 committed into the game stand-in.</summary>
+    static (UpdateService, InstalledState) Installed(Sandbox box)
+    {
+        var service = new UpdateService(box.Game(), null, null);
+        var (stage, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
+        service.Commit(stage, v1, null);
+        return (service, v1);
+    }
 
     [Fact]
     public void CommitThenRollbackBringsTheFilesAndStateBack()
     {
         using var box = new Sandbox();
-        var service = Service(box.Game());
-        var (stage1, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
-        service.Commit(stage1, v1, null);
+        var (service, v1) = Installed(box);
         string stateBefore = File.ReadAllText(service.StatePath);
         var (stage2, v2) = box.Stage("1.1.0", (A, "map 2"));
         service.Commit(stage2, v2, v1);
@@ -32,9 +37,7 @@ public class InstallTests
     public void RecoverUndoesAJournalLeftPending()
     {
         using var box = new Sandbox();
-        var service = Service(box.Game());
-        var (stage1, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
-        service.Commit(stage1, v1, null);
+        var (service, v1) = Installed(box);
         // The disk as a crash after the first file write leaves it: journal pending, one file new.
         string crash = Path.Combine(box.Dir, "crash");
         service.AfterWrite = n => { if (n == 1) { CopyTree(service.Work, Path.Combine(crash, "work")); CopyTree(box.Managed, Path.Combine(crash, "mods")); } };
@@ -55,9 +58,7 @@ public class InstallTests
     public void RollbackStopsWithNothingTouchedWhenAFileWasChangedOutside()
     {
         using var box = new Sandbox();
-        var service = Service(box.Game());
-        var (stage1, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
-        service.Commit(stage1, v1, null);
+        var (service, v1) = Installed(box);
         var (stage2, v2) = box.Stage("1.1.0", (A, "map 2"), (B, "items 2"));
         service.Commit(stage2, v2, v1);
         File.WriteAllText(Path.Combine(box.Managed, B), "edited by hand");
@@ -73,9 +74,7 @@ public class InstallTests
     public void DisableParksTheModsAndEnableBringsThemBack()
     {
         using var box = new Sandbox();
-        var service = Service(box.Game());
-        var (stage, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
-        service.Commit(stage, v1, null);
+        var (service, _) = Installed(box);
 
         service.Disable();
         Assert.True(service.Parked);
@@ -90,9 +89,7 @@ public class InstallTests
     public void EnableRefusesADamagedParkedFileAndMovesNothing()
     {
         using var box = new Sandbox();
-        var service = Service(box.Game());
-        var (stage, v1) = box.Stage("1.0.0", (A, "map 1"), (B, "items 1"));
-        service.Commit(stage, v1, null);
+        var (service, _) = Installed(box);
         service.Disable();
         File.WriteAllText(Path.Combine(service.ParkedDir, B), "damaged");
 

@@ -49,21 +49,19 @@ public static class RegistryReader
         return result;
     }
 
-    static void Require(bool ok, string message) { if (!ok) throw new InvalidDataException(message); }
-
     static byte[] Sha1(byte[] b) => SHA1.HashData(b);
 
     static string FString(BinaryReader r)
     {
         int length = r.ReadInt32();
-        Require(length > int.MinValue && Math.Abs(length) < 65536, "Неверная строка в индексе.");
+        Data.Require(length > int.MinValue && Math.Abs(length) < 65536, "Неверная строка в индексе.");
         if (length == 0) return "";
         return (length < 0 ? Encoding.Unicode.GetString(r.ReadBytes(-2 * length)) : Encoding.UTF8.GetString(r.ReadBytes(length))).TrimEnd('\0');
     }
 
     static byte[] Range(FileStream f, long offset, long size)
     {
-        Require(offset >= 0 && size >= 0 && size <= MaxBytes && offset + size <= f.Length, "Смещение за пределами файла.");
+        Data.Require(offset >= 0 && size >= 0 && size <= MaxBytes && offset + size <= f.Length, "Смещение за пределами файла.");
         var b = new byte[size];
         f.Position = offset; f.ReadExactly(b);
         return b;
@@ -77,7 +75,7 @@ public static class RegistryReader
         if (e.method != 0)
         {
             int count = r.ReadInt32();
-            Require(count >= 0 && count < 65536, "Неверное число блоков.");
+            Data.Require(count >= 0 && count < 65536, "Неверное число блоков.");
             e.blocks = new (long, long)[count];
             for (int i = 0; i < count; i++) e.blocks[i] = (r.ReadInt64(), r.ReadInt64());
         }
@@ -107,37 +105,37 @@ public static class RegistryReader
     static void Read(string pak, string wanted, string outDir, RegistryExtraction result)
     {
         using var f = new FileStream(pak, FileMode.Open, FileAccess.Read, FileShare.Read);
-        Require(f.Length >= FooterSize, "Файл слишком короткий для PAK.");
+        Data.Require(f.Length >= FooterSize, "Файл слишком короткий для PAK.");
         var footer = new BinaryReader(new MemoryStream(Range(f, f.Length - FooterSize, FooterSize)));
         footer.ReadBytes(16);
         bool encryptedIndex = footer.ReadByte() != 0;
-        Require(footer.ReadUInt32() == 0x5A6F12E1, "Нет подписи PAK.");
-        Require(footer.ReadInt32() == 11, "Версия PAK не поддерживается.");
-        Require(!encryptedIndex, "Индекс PAK зашифрован.");
+        Data.Require(footer.ReadUInt32() == 0x5A6F12E1, "Нет подписи PAK.");
+        Data.Require(footer.ReadInt32() == 11, "Версия PAK не поддерживается.");
+        Data.Require(!encryptedIndex, "Индекс PAK зашифрован.");
         long indexOffset = footer.ReadInt64(), indexSize = footer.ReadInt64();
         byte[] indexHash = footer.ReadBytes(20);
         var methods = new string[5];
         for (int i = 0; i < 5; i++) methods[i] = Encoding.ASCII.GetString(footer.ReadBytes(32)).TrimEnd('\0');
 
         byte[] index = Range(f, indexOffset, indexSize);
-        Require(Sha1(index).AsSpan().SequenceEqual(indexHash), "Хеш индекса PAK не совпал.");
+        Data.Require(Sha1(index).AsSpan().SequenceEqual(indexHash), "Хеш индекса PAK не совпал.");
         var r = new BinaryReader(new MemoryStream(index));
         string mount = FString(r);
         r.ReadInt32(); r.ReadUInt64();
         if (r.ReadInt32() != 0) { r.ReadInt64(); r.ReadInt64(); r.ReadBytes(20); }
-        Require(r.ReadInt32() != 0, "В PAK нет полного индекса каталогов.");
+        Data.Require(r.ReadInt32() != 0, "В PAK нет полного индекса каталогов.");
         long directoryOffset = r.ReadInt64(), directorySize = r.ReadInt64();
         byte[] directoryHash = r.ReadBytes(20);
         int encodedSize = r.ReadInt32();
-        Require(encodedSize >= 0 && encodedSize <= index.Length, "Неверный размер записей индекса.");
+        Data.Require(encodedSize >= 0 && encodedSize <= index.Length, "Неверный размер записей индекса.");
         byte[] encoded = r.ReadBytes(encodedSize);
         int plainCount = r.ReadInt32();
-        Require(plainCount >= 0 && plainCount < 1000000, "Неверное число записей индекса.");
+        Data.Require(plainCount >= 0 && plainCount < 1000000, "Неверное число записей индекса.");
         var plain = new Entry[plainCount];
         for (int i = 0; i < plainCount; i++) plain[i] = Serialized(r);
 
         byte[] directory = Range(f, directoryOffset, directorySize);
-        Require(Sha1(directory).AsSpan().SequenceEqual(directoryHash), "Хеш каталога PAK не совпал.");
+        Data.Require(Sha1(directory).AsSpan().SequenceEqual(directoryHash), "Хеш каталога PAK не совпал.");
         var d = new BinaryReader(new MemoryStream(directory));
         int folders = d.ReadInt32();
         for (int i = 0; i < folders; i++)
@@ -151,8 +149,8 @@ public static class RegistryReader
                 string path = mount + (folder == "/" ? "" : folder) + name;
                 if (!string.Equals(path, wanted, StringComparison.OrdinalIgnoreCase)) continue;
                 Entry e;
-                if (location >= 0) { Require(location < encoded.Length, "Неверная ссылка на запись."); e = Encoded(new BinaryReader(new MemoryStream(encoded, location, encoded.Length - location))); }
-                else { Require(-location - 1 < plain.Length, "Неверная ссылка на запись."); e = plain[-location - 1]; }
+                if (location >= 0) { Data.Require(location < encoded.Length, "Неверная ссылка на запись."); e = Encoded(new BinaryReader(new MemoryStream(encoded, location, encoded.Length - location))); }
+                else { Data.Require(-location - 1 < plain.Length, "Неверная ссылка на запись."); e = plain[-location - 1]; }
                 string file = Path.GetFileNameWithoutExtension(pak) + "-AssetRegistry.bin";
                 File.WriteAllBytes(Path.Combine(outDir, file), Payload(f, e, methods));
                 result.Registries.Add(new ExtractedRegistry { Pak = Path.GetFileName(pak), File = file });
@@ -162,26 +160,26 @@ public static class RegistryReader
 
     static byte[] Payload(FileStream f, Entry e, string[] methods)
     {
-        Require(!e.encrypted, "Запись PAK зашифрована.");
-        Require(e.rawSize >= 0 && e.rawSize <= MaxBytes, "Запись PAK слишком большая.");
+        Data.Require(!e.encrypted, "Запись PAK зашифрована.");
+        Data.Require(e.rawSize >= 0 && e.rawSize <= MaxBytes, "Запись PAK слишком большая.");
         // The header in front of the data must repeat what the index says.
         var header = Serialized(new BinaryReader(new MemoryStream(Range(f, e.offset, Math.Min(HeaderSize(e.method, e.blocks.Length), f.Length - e.offset)))));
-        Require(header.size == e.size && header.rawSize == e.rawSize && header.method == e.method && header.blocks.Length == e.blocks.Length, "Заголовок записи не совпадает с индексом.");
+        Data.Require(header.size == e.size && header.rawSize == e.rawSize && header.method == e.method && header.blocks.Length == e.blocks.Length, "Заголовок записи не совпадает с индексом.");
         long start = e.offset + HeaderSize(e.method, e.blocks.Length);
         byte[] stored = Range(f, start, e.size);
-        Require(Sha1(stored).AsSpan().SequenceEqual(header.hash), "Хеш записи PAK не совпал.");
+        Data.Require(Sha1(stored).AsSpan().SequenceEqual(header.hash), "Хеш записи PAK не совпал.");
         if (e.method == 0) return stored;
-        Require(e.method <= methods.Length && string.Equals(methods[e.method - 1], "Zlib", StringComparison.OrdinalIgnoreCase), "Сжатие записи не поддерживается.");
+        Data.Require(e.method <= methods.Length && string.Equals(methods[e.method - 1], "Zlib", StringComparison.OrdinalIgnoreCase), "Сжатие записи не поддерживается.");
         using var output = new MemoryStream();
         long headerSize = start - e.offset;
         foreach (var (from, to) in header.blocks)
         {
-            Require(from >= headerSize && to >= from && to <= headerSize + e.size, "Неверный блок записи.");
+            Data.Require(from >= headerSize && to >= from && to <= headerSize + e.size, "Неверный блок записи.");
             using var z = new ZLibStream(new MemoryStream(stored, (int)(from - headerSize), (int)(to - from)), CompressionMode.Decompress);
             z.CopyTo(output);
-            Require(output.Length <= e.rawSize, "Распакованная запись больше заявленной.");
+            Data.Require(output.Length <= e.rawSize, "Распакованная запись больше заявленной.");
         }
-        Require(output.Length == e.rawSize, "Распакованная запись не совпала по размеру.");
+        Data.Require(output.Length == e.rawSize, "Распакованная запись не совпала по размеру.");
         return output.ToArray();
     }
 }
