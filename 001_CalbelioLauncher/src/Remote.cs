@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Calbelio.Launcher;
@@ -71,43 +72,38 @@ public sealed class Remote
         if (config?.ui == null) return null;
         string cached = CachedUi(config);
         if (cached != null) return cached;
-        Directory.CreateDirectory(cache);
-        string zip = Path.Combine(cache, "ui-" + Guid.NewGuid().ToString("N") + ".zip");
-        try
+        string relative = "ui/" + Uri.EscapeDataString(config.ui.name), mirror = FeedSource.LanMirror;
+        byte[] pack = null;
+        // The LAN mirror goes first, as for the mod files; any failure turns it off.
+        if (mirror != null)
         {
-            string relative = "ui/" + Uri.EscapeDataString(config.ui.name), mirror = FeedSource.LanMirror;
-            // The LAN mirror goes first, as for the mod files; any failure turns it off.
-            bool done = false;
-            if (mirror != null)
-            {
-                try { await Fetch(mirror + relative, config.ui, zip); done = true; }
-                catch (Exception) { FeedSource.LanFailed(); }
-            }
-            if (!done) await Fetch(id.feed + relative, config.ui, zip);
-            string dir = UiDir(config), stage = dir + ".tmp-" + Guid.NewGuid().ToString("N");
-            string root = Path.GetFullPath(stage) + Path.DirectorySeparatorChar;
-            using (var archive = ZipFile.OpenRead(zip))
-                foreach (var entry in archive.Entries)
-                {
-                    string target = Path.GetFullPath(Path.Combine(stage, entry.FullName));
-                    Data.Require(target.StartsWith(root, StringComparison.OrdinalIgnoreCase), "Пакет интерфейса содержит недопустимый путь.");
-                    if (entry.FullName.EndsWith("/")) { Directory.CreateDirectory(target); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    entry.ExtractToFile(target);
-                }
-            Data.Require(File.Exists(Path.Combine(stage, "index.html")), "В пакете интерфейса нет index.html.");
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            Directory.Move(stage, dir);
-            return dir;
+            try { pack = await Fetch(mirror + relative, config.ui); }
+            catch (Exception) { FeedSource.LanFailed(); }
         }
-        finally { if (File.Exists(zip)) File.Delete(zip); }
+        pack ??= await Fetch(id.feed + relative, config.ui);
+        string dir = UiDir(config), stage = dir + ".tmp-" + Guid.NewGuid().ToString("N");
+        string root = Path.GetFullPath(stage) + Path.DirectorySeparatorChar;
+        using (var archive = new ZipArchive(new MemoryStream(pack), ZipArchiveMode.Read))
+            foreach (var entry in archive.Entries)
+            {
+                string target = Path.GetFullPath(Path.Combine(stage, entry.FullName));
+                Data.Require(target.StartsWith(root, StringComparison.OrdinalIgnoreCase), "Пакет интерфейса содержит недопустимый путь.");
+                if (entry.FullName.EndsWith("/")) { Directory.CreateDirectory(target); continue; }
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                entry.ExtractToFile(target);
+            }
+        Data.Require(File.Exists(Path.Combine(stage, "index.html")), "В пакете интерфейса нет index.html.");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        Directory.Move(stage, dir);
+        return dir;
     }
 
-    static async Task Fetch(string url, AssetSpec a, string destination)
+    // The pack is at most 32 MiB (ServerConfig.Validate), so it is checked in memory.
+    static async Task<byte[]> Fetch(string url, AssetSpec a)
     {
         byte[] data = await Http.GetByteArrayAsync(url);
         Data.Require(data.Length == a.bytes, "Размер пакета интерфейса не совпал.");
-        await File.WriteAllBytesAsync(destination, data);
-        Data.Require(string.Equals(Data.Hash(destination), a.sha256, StringComparison.OrdinalIgnoreCase), "Контрольная сумма пакета интерфейса не совпала.");
+        Data.Require(string.Equals(Convert.ToHexString(SHA256.HashData(data)), a.sha256, StringComparison.OrdinalIgnoreCase), "Контрольная сумма пакета интерфейса не совпала.");
+        return data;
     }
 }
