@@ -1,7 +1,8 @@
 // STAND-IN for the server's release feed (an https server that can't be had here). It serves a
 // release folder — channel.json, files/<tag>/<name>, config.json, status.json — with the sizes,
 // SHA-256 and signatures computed from the files it serves, zips a UI folder as the config's UI
-// pack, takes log reports at /logs, and can mirror the same files over plain http on 127.0.0.1.
+// pack, serves the launcher's own release from launcher/app/, takes log reports at /logs, and can
+// mirror the same files over plain http on 127.0.0.1.
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -98,7 +99,7 @@ public sealed class FeedStandIn : IAsyncDisposable
 
     /// <summary>
     /// Serves a release folder: channel.json and config.json are templates whose file specs, mirror
-    /// address, UI pack and logs address are filled in here, then signed.
+    /// address, UI pack and logs address are filled in here, then signed; launcher/app/ is served as is.
     /// </summary>
     public void Load(string release, string ui = null)
     {
@@ -125,6 +126,14 @@ public sealed class FeedStandIn : IAsyncDisposable
         }
         Signed(files, "config.json", config);
         files["status.json"] = File.ReadAllBytes(Path.Combine(release, "status.json"));
+        // The launcher's own Velopack release, as `vpk pack` wrote it; its feeds are checked against a .sig.
+        string app = Path.Combine(release, "launcher", "app");
+        if (Directory.Exists(app))
+            foreach (string file in Directory.GetFiles(app))
+            {
+                var data = files["launcher/app/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+                if (file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) files["launcher/app/" + Path.GetFileName(file) + ".sig"] = Encoding.ASCII.GetBytes(Signing.Sign(data, PrivateKey));
+            }
         Files = files;
         LanFiles = new Dictionary<string, byte[]>(files);
     }

@@ -38,16 +38,22 @@ public class AppTests
     }
 
     [Fact]
-    public async Task SignedDownloaderTakesASignedFeedAndRefusesAForeignOne()
+    public async Task SignedDownloaderTakesTheFeedsLauncherReleaseAndRefusesAForeignSignature()
     {
+        using var box = new Sandbox();
+        string release = SyncTests.Release(box, "1.0.0", null), app = Path.Combine(release, "launcher", "app");
+        Directory.CreateDirectory(app);
+        File.WriteAllText(Path.Combine(app, "releases.win.json"), "{\"Assets\":[]}");
+        File.WriteAllText(Path.Combine(app, "CalbelioLauncher-1.0.17-full.nupkg"), "package");
         await using var feed = await FeedStandIn.Start(SyncTests.Key, 0, null);
-        var json = "{\"Assets\":[]}"u8.ToArray();
-        feed.Files["launcher/app/releases.win.json"] = json;
-        feed.Files["launcher/app/releases.win.json.sig"] = System.Text.Encoding.ASCII.GetBytes(Signing.Sign(json, feed.PrivateKey));
+        feed.Load(release);
         var downloader = new SignedDownloader(feed.PublicKey);
         Assert.Equal("{\"Assets\":[]}", await downloader.DownloadString(feed.Feed + "launcher/app/releases.win.json?id=1"));
+        string package = Path.Combine(box.Dir, "package.nupkg");
+        await downloader.DownloadFile(feed.Feed + "launcher/app/CalbelioLauncher-1.0.17-full.nupkg", package, null);
+        Assert.Equal("package", File.ReadAllText(package));
 
-        feed.Files["launcher/app/releases.win.json.sig"] = System.Text.Encoding.ASCII.GetBytes(Signing.Sign(json, Signing.NewKey().privatePem));
+        feed.Files["launcher/app/releases.win.json.sig"] = System.Text.Encoding.ASCII.GetBytes(Signing.Sign(feed.Files["launcher/app/releases.win.json"], Signing.NewKey().privatePem));
         await Assert.ThrowsAsync<InvalidDataException>(() => downloader.DownloadBytes(feed.Feed + "launcher/app/releases.win.json"));
     }
 }
