@@ -131,16 +131,19 @@ public sealed class FeedStandIn : IAsyncDisposable
         if (Directory.Exists(app))
             foreach (string file in Directory.GetFiles(app))
             {
-                var data = files["launcher/app/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
-                if (file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) files["launcher/app/" + Path.GetFileName(file) + ".sig"] = Encoding.ASCII.GetBytes(Signing.Sign(data, PrivateKey));
+                string name = "launcher/app/" + Path.GetFileName(file);
+                byte[] data = File.ReadAllBytes(file);
+                if (file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) Signed(files, name, data); else files[name] = data;
             }
         Files = files;
         LanFiles = new Dictionary<string, byte[]>(files);
     }
 
-    void Signed(Dictionary<string, byte[]> files, string name, JsonNode document)
+    void Signed(Dictionary<string, byte[]> files, string name, JsonNode document) => Signed(files, name, Encoding.UTF8.GetBytes(document.ToJsonString()));
+
+    void Signed(Dictionary<string, byte[]> files, string name, byte[] data)
     {
-        var data = files[name] = Encoding.UTF8.GetBytes(document.ToJsonString());
+        files[name] = data;
         files[name + ".sig"] = Encoding.ASCII.GetBytes(Signing.Sign(data, PrivateKey));
     }
 
