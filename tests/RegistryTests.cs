@@ -105,5 +105,6 @@ public class RegistryTests
         Assert.Equal("Existing/duplicate delta path", Assert.Throws<InvalidDataException>(() => RegistryMerge.Merge(merged, Delta("/Game/Calbelio/Items/Crate.Crate"))).Message);
         RegistryMerge.Merge(merged, Delta("/Game/Calbelio/Items/Barrel.Barrel"));
         Assert.Equal("Foreign delta namespace", Assert.Throws<InvalidDataException>(() => RegistryMerge.Merge(GameStandIn.Registry(), Delta("/Game/Other/Crate.Crate"))).Message);
+        Assert.Equal("Foreign delta namespace", Assert.Throws<InvalidDataException>(() => RegistryMerge.Merge(GameStandIn.Registry(), Delta("/Game/Other/Calbelio/Crate.Crate"))).Message);
     }
 }

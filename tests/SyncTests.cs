@@ -48,6 +48,8 @@ public class SyncTests
         Assert.Equal(first.Order(), Directory.GetFiles(box.Managed).Select(Path.GetFileName).Order());
         Assert.Equal("1.0.0", service.State().version);
         Assert.True(service.Verify(service.State()));
+        string staging = Path.Combine(service.Work, "staging");
+        Assert.Empty(Directory.GetFileSystemEntries(staging));
         // The registry PAK holds the game's registry with the release's crate merged in.
         var merged = RegistryReader.Extract(box.Game().Exe, box.Managed, Path.Combine(box.Dir, "merged"));
         Assert.Contains("/Game/Calbelio/Items/Crate.Crate", File.ReadAllText(Path.Combine(box.Dir, "merged", merged.Registries.Single().File)));
@@ -65,6 +67,11 @@ public class SyncTests
         Assert.Equal(first.Order(), Directory.GetFiles(box.Managed).Select(Path.GetFileName).Order());
         Assert.Equal("1.0.0", service.State().version);
         Assert.True(service.Verify(service.State()));
+
+        // A sync that stops partway, here at another mod's PAK in the game, leaves no staging copy either.
+        File.WriteAllText(Path.Combine(service.Game.Paks, "pakchunk1-OtherMod.pak"), "other mod");
+        Assert.Throws<InvalidDataException>(() => service.Sync(source.Channel(), false));
+        Assert.Empty(Directory.GetFileSystemEntries(staging));
     }
 
     [Fact]

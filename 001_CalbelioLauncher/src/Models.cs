@@ -26,12 +26,14 @@ public sealed class LauncherIdentity
 public static class Signing
 {
     /// <summary>
-    /// Only 256-bit EC keys are accepted. Others are disposed before throwing, so nothing leaks.
+    /// Only 256-bit EC keys are accepted. Others, and keys that fail to import, are disposed before
+    /// throwing, so nothing leaks.
     /// </summary>
     internal static ECDsa Key(string spkiBase64)
     {
         var e = ECDsa.Create();
-        e.ImportSubjectPublicKeyInfo(Convert.FromBase64String(spkiBase64 ?? ""), out _);
+        try { e.ImportSubjectPublicKeyInfo(Convert.FromBase64String(spkiBase64 ?? ""), out _); }
+        catch { e.Dispose(); throw; }
         if (e.KeySize != 256)
         {
             e.Dispose();

@@ -200,9 +200,8 @@ public static class RegistryMerge
         var newPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in delta.entries)
         {
-            // The path must lie under /Game/ and contain an asset root after its leading "/Game",
-            // so the root "/Game/Foo/" matches "/Foo/".
-            Require(e.objectPath != null && e.objectPath.StartsWith("/Game/", StringComparison.Ordinal) && Array.Exists(Data.AssetRoots, r => e.objectPath.Contains(r.Substring(5), StringComparison.Ordinal)), "Foreign delta namespace");
+            // The path must lie under /Game/ and start with one of the asset roots, such as "/Game/Foo/".
+            Require(e.objectPath != null && e.objectPath.StartsWith("/Game/", StringComparison.Ordinal) && Array.Exists(Data.AssetRoots, r => e.objectPath.StartsWith(r, StringComparison.Ordinal)), "Foreign delta namespace");
             // Path checks are case-insensitive against both the existing assets and other delta
             // entries.
             Require(!existing.Contains(e.objectPath) && newPaths.Add(e.objectPath), "Existing/duplicate delta path");

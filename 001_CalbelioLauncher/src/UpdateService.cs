@@ -64,36 +64,41 @@ public sealed class UpdateService
         Data.Require(current == null || Untouched(current), "Установленные файлы изменены вне лаунчера. Обновление остановлено, чтобы сохранить изменения.");
         if (current != null && current.version == c.version && Verify(current)) { Log("Сборка " + c.version + " уже установлена, файлы в порядке."); return false; }
         string stage = Path.Combine(Work, "staging", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);
-        var files = new Dictionary<string, string>();
-        foreach (var a in c.files)
+        // The staging copy is removed whether the sync ends or fails, so syncs don't pile copies up.
+        try
         {
-            string dest = Path.Combine(stage, a.name);
-            // A file already installed with the same expected hash is copied from the game instead
-            // of downloaded; the copy is still checked by size and hash.
-            string src = current?.files != null && current.files.TryGetValue(a.name, out string? oldHash) && string.Equals(oldHash, a.sha256, StringComparison.OrdinalIgnoreCase) ? Path.Combine(Managed(current.subfolder), a.name) : null;
-            if (src != null && File.Exists(src) && new FileInfo(src).Length == a.bytes && string.Equals(Data.Hash(src), a.sha256, StringComparison.OrdinalIgnoreCase)) { File.Copy(src, dest, true); Log("Уже есть, не качаем: " + a.name); }
-            else { Log("Загрузка " + a.name); Source.Download(a, c.tag, dest); }
-            Data.Require(new FileInfo(dest).Length == a.bytes && Data.Hash(dest).Equals(a.sha256, StringComparison.OrdinalIgnoreCase), "Проверка загрузки не пройдена.");
-            files[a.name] = Data.Hash(dest);
+            var files = new Dictionary<string, string>();
+            foreach (var a in c.files)
+            {
+                string dest = Path.Combine(stage, a.name);
+                // A file already installed with the same expected hash is copied from the game instead
+                // of downloaded; the copy is still checked by size and hash.
+                string src = current?.files != null && current.files.TryGetValue(a.name, out string? oldHash) && string.Equals(oldHash, a.sha256, StringComparison.OrdinalIgnoreCase) ? Path.Combine(Managed(current.subfolder), a.name) : null;
+                if (src != null && File.Exists(src) && new FileInfo(src).Length == a.bytes && string.Equals(Data.Hash(src), a.sha256, StringComparison.OrdinalIgnoreCase)) { File.Copy(src, dest, true); Log("Уже есть, не качаем: " + a.name); }
+                else { Log("Загрузка " + a.name); Source.Download(a, c.tag, dest); }
+                Data.Require(new FileInfo(dest).Length == a.bytes && Data.Hash(dest).Equals(a.sha256, StringComparison.OrdinalIgnoreCase), "Проверка загрузки не пройдена.");
+                files[a.name] = Data.Hash(dest);
+            }
+            string deltaPath = Path.Combine(stage, c.registryDelta.name);
+            Source.Download(c.registryDelta, c.tag, deltaPath);
+            Data.Require(new FileInfo(deltaPath).Length == c.registryDelta.bytes && Data.Hash(deltaPath).Equals(c.registryDelta.sha256, StringComparison.OrdinalIgnoreCase), "Проверка дельты не пройдена.");
+            Log("Проверка локальных PAK и сборка реестра…");
+            string local = Path.Combine(stage, "local-registry");
+            var extracted = RegistryReader.Extract(Game.Exe, Game.Paks, local);
+            // The merge needs exactly one base registry from fully verified PAKs; other mods or
+            // damaged game files make the base ambiguous.
+            Data.Require(extracted.Errors.Count == 0 && extracted.VerifiedPakCount == extracted.PakCount && extracted.Registries.Count == 1, "Нельзя однозначно получить исходный реестр: проверь файлы игры и наличие других модов.");
+            byte[] merged = RegistryMerge.Merge(File.ReadAllBytes(Path.Combine(local, extracted.Registries[0].File)), Data.Read<RegistryDelta>(deltaPath));
+            string registry = Path.Combine(stage, "pakchunk999-CalbelioRegistry_P.pak"); RegistryPak.Write(registry, merged);
+            files["pakchunk999-CalbelioRegistry_P.pak"] = Data.Hash(registry);
+            // Steam may have updated the game during the download, so the build is read again just
+            // before files are committed.
+            StopCheck(); NoLinks(); Data.Require(GameInstall.Open(Game.Root).BuildId == Game.BuildId, "Steam изменил версию игры во время подготовки. Повтори проверку после обновления Steam.");
+            Commit(stage, new InstalledState { subfolder = true, version = c.version, steamBuildId = Game.BuildId, files = files }, current);
+            Log("Синхронизация завершена: " + c.version);
+            return true;
         }
-        string deltaPath = Path.Combine(stage, c.registryDelta.name);
-        Source.Download(c.registryDelta, c.tag, deltaPath);
-        Data.Require(new FileInfo(deltaPath).Length == c.registryDelta.bytes && Data.Hash(deltaPath).Equals(c.registryDelta.sha256, StringComparison.OrdinalIgnoreCase), "Проверка дельты не пройдена.");
-        Log("Проверка локальных PAK и сборка реестра…");
-        string local = Path.Combine(stage, "local-registry");
-        var extracted = RegistryReader.Extract(Game.Exe, Game.Paks, local);
-        // The merge needs exactly one base registry from fully verified PAKs; other mods or
-        // damaged game files make the base ambiguous.
-        Data.Require(extracted.Errors.Count == 0 && extracted.VerifiedPakCount == extracted.PakCount && extracted.Registries.Count == 1, "Нельзя однозначно получить исходный реестр: проверь файлы игры и наличие других модов.");
-        byte[] merged = RegistryMerge.Merge(File.ReadAllBytes(Path.Combine(local, extracted.Registries[0].File)), Data.Read<RegistryDelta>(deltaPath));
-        string registry = Path.Combine(stage, "pakchunk999-CalbelioRegistry_P.pak"); RegistryPak.Write(registry, merged);
-        files["pakchunk999-CalbelioRegistry_P.pak"] = Data.Hash(registry);
-        // Steam may have updated the game during the download, so the build is read again just
-        // before files are committed.
-        StopCheck(); NoLinks(); Data.Require(GameInstall.Open(Game.Root).BuildId == Game.BuildId, "Steam изменил версию игры во время подготовки. Повтори проверку после обновления Steam.");
-        Commit(stage, new InstalledState { subfolder = true, version = c.version, steamBuildId = Game.BuildId, files = files }, current);
-        Log("Синхронизация завершена: " + c.version);
-        return true;
+        finally { Directory.Delete(stage, true); }
     }
     public void Commit(string stage, InstalledState next, InstalledState? old)
     {

@@ -290,7 +290,8 @@ public sealed class HostForm : Form
         // The menu is rebuilt from scratch because its labels come from Lang.L at build time.
         tray.ContextMenuStrip!.Items.Clear();
         tray.ContextMenuStrip.Items.Add(Lang.L("Открыть", "Open", "Abrir"), null, (_, _) => RestoreFromTray());
-        tray.ContextMenuStrip.Items.Add(Lang.L("Выход", "Exit", "Salir"), null, (_, _) => { tray.Visible = false; Close(); });
+        // FormClosed hides the icon; a close refused while busy keeps it, so a window in the tray stays reachable.
+        tray.ContextMenuStrip.Items.Add(Lang.L("Выход", "Exit", "Salir"), null, (_, _) => Close());
     }
 
     public void LanguageChanged()
