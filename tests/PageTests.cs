@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Calbelio.Launcher;
 
-/// <summary>The page (002_CalbelioLauncher/ui) in headless Chromium, with ui/bridge.js in place of WebView2.</summary>
+/// <summary>The page (Calbelio.Launcher/ui) in headless Chromium, with ui/bridge.js in place of WebView2.</summary>
 public class PageTests
 {
     [Fact]

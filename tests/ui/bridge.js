@@ -2,7 +2,7 @@
 // Backend would, raises Backend's events, clicks every control and writes what it saw into #result.
 'use strict';
 (function () {
-  const page = '../../002_CalbelioLauncher/ui/';
+  const page = '../../Calbelio.Launcher/ui/';
   const CONFIG = { server: { name: 'Stand-in', tagline: 'Тест', description: 'Описание', address: '127.0.0.1' }, curatorLabel: 'Куратор',
     links: ['Правила'], linksTr: [{ en: 'Rules', es: 'Reglas' }], tr: { en: { tagline: 'Test server' } },
     modes: [{ id: 'default', title: 'Default' }, { id: 'dx11', title: 'DX11' }], defaultMode: 'default', logs: true };
