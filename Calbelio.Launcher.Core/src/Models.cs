@@ -136,7 +136,7 @@ public sealed class ServerConfig
         Data.Require(c != null && c.schemaVersion == 1 && c.serial > 0, "Формат настроек сервера не поддерживается.");
         // Старый клиент не может быть переключён подписанной конфигурацией. Остановиться проще и безопаснее,
         // чем отображать и запускать игру по частично совместимому плану.
-        var min = new Version("1.0.16");
+        var min = new Version(Data.Version);
         // The config is rejected when its required launcher version is newer than this build's
         // version.
         Data.Require(Version.TryParse(c.minLauncherVersion, out var requiredMin) && min >= requiredMin, "Нужна новая версия лаунчера.");

@@ -17,9 +17,9 @@ public sealed class UpdateService
     internal Action StopCheck;
     internal Action<int>? AfterWrite;
     public UpdateService(GameInstall game, IReleaseSource source, Action<string>? log)
-    { Game = game; Source = source; Log = log ?? (a=>{}); Work = Path.Combine(game.Root, "CALBELIOLauncherData"); StatePath = Path.Combine(Work, "installed.json"); Transactions = Path.Combine(Work, "transactions"); StopCheck = () => GameInstall.RequireStopped(game.Server); }
+    { Game = game; Source = source; Log = log ?? (a=>{}); Work = Path.Combine(game.Root, Data.WorkFolder); StatePath = Path.Combine(Work, "installed.json"); Transactions = Path.Combine(Work, "transactions"); StopCheck = () => GameInstall.RequireStopped(game.Server); }
     public InstalledState? State() => File.Exists(StatePath) ? Data.Read<InstalledState>(StatePath) : null;
-    string Managed(bool subfolder) => subfolder ? Path.Combine(Game.Paks, "CALBELIO") : Game.Paks;
+    string Managed(bool subfolder) => subfolder ? Path.Combine(Game.Paks, Data.ModsFolder) : Game.Paks;
     void NoLinks()
     {
         // Each level from the game root down to the managed folder and work folder is checked,
@@ -89,8 +89,8 @@ public sealed class UpdateService
             // damaged game files make the base ambiguous.
             Data.Require(extracted.Errors.Count == 0 && extracted.VerifiedPakCount == extracted.PakCount && extracted.Registries.Count == 1, "Нельзя однозначно получить исходный реестр: проверь файлы игры и наличие других модов.");
             byte[] merged = RegistryMerge.Merge(File.ReadAllBytes(Path.Combine(local, extracted.Registries[0].File)), Data.Read<RegistryDelta>(deltaPath));
-            string registry = Path.Combine(stage, "pakchunk999-CalbelioRegistry_P.pak"); RegistryPak.Write(registry, merged);
-            files["pakchunk999-CalbelioRegistry_P.pak"] = Data.Hash(registry);
+            string registry = Path.Combine(stage, Data.RegistryName); RegistryPak.Write(registry, merged);
+            files[Data.RegistryName] = Data.Hash(registry);
             // Steam may have updated the game during the download, so the build is read again just
             // before files are committed.
             StopCheck(); NoLinks(); Data.Require(GameInstall.Open(Game.Root).BuildId == Game.BuildId, "Steam изменил версию игры во время подготовки. Повтори проверку после обновления Steam.");

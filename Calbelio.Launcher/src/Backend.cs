@@ -18,7 +18,7 @@ namespace Calbelio.Launcher
     /// <summary>Мост между интерфейсом (JavaScript) и логикой лаунчера.</summary>
     public sealed class Backend
     {
-        private const string Version = "1.0.16";
+        private const string Version = Data.Version;
 
         private readonly HostForm form;
         private readonly LauncherIdentity id;

@@ -174,7 +174,7 @@ public sealed class HostForm : Form
         };
         var cached = backend.CachedUi();
         if (cached is not null) uiDir = cached;
-        core.Navigate("https://app.calbelio.invalid/index.html");
+        core.Navigate(Origin + "index.html");
         backend.StartAsync();
     }
 
@@ -185,7 +185,7 @@ public sealed class HostForm : Form
         if (dir is null || string.Equals(Path.GetFullPath(dir), Path.GetFullPath(uiDir), StringComparison.OrdinalIgnoreCase))
             return;
         // Navigating again reloads index.html from the new folder; the page state is lost.
-        Action swap = () => { uiDir = dir; view.CoreWebView2?.Navigate("https://app.calbelio.invalid/index.html"); };
+        Action swap = () => { uiDir = dir; view.CoreWebView2?.Navigate(Origin + "index.html"); };
         if (InvokeRequired) BeginInvoke(swap); else swap();
     }
 
@@ -311,7 +311,7 @@ public sealed class HostForm : Form
         tray.Visible = true;
         tray.ShowBalloonTip(8000, "CALBELIO Launcher",
             Lang.L("Лаунчер обновлён до версии ", "The launcher was updated to version ", "El launcher se actualizó a la versión ")
-            + "1.0.16.", ToolTipIcon.Info);
+            + Data.Version + ".", ToolTipIcon.Info);
         if (!temporaryIcon) return;
         await Task.Delay(20000);
         // The icon is hidden only if the window is still visible; once sent to the tray, the icon

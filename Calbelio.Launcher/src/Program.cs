@@ -28,7 +28,7 @@ internal static class Program
 
             Directory.CreateDirectory(DataRoot);
             FileLog.Init(Path.Combine(DataRoot, "logs"));
-            FileLog.Write("Старт CALBELIO Launcher 1.0.16");
+            FileLog.Write("Старт CALBELIO Launcher " + Data.Version);
 
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
