@@ -200,7 +200,7 @@ namespace Calbelio.Launcher
                 if (!Directory.Exists(Path.Combine(r, "SCUM", "Content", "Paks"))) return false;
                 return File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUM.exe")) || File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUMServer.exe"));
             };
-            DirectoryInfo initial = new DirectoryInfo(root), d = initial;
+            DirectoryInfo d = new DirectoryInfo(root);
             // The search climbs at most five levels, so a selection deep inside the game folder
             // still finds the install root.
             for (int steps = 0; steps < 5 && d != null; steps++, d = d.Parent)
@@ -234,9 +234,9 @@ namespace Calbelio.Launcher
             List<string> candidates = new List<string> { Path.Combine(root, "steamapps", "appmanifest_" + appId + ".acf") };
             // This covers the layout library\steamapps\common\SCUM, where the manifest lies two
             // levels above the game root.
-            DirectoryInfo serverCommon = Directory.GetParent(root);
-            if (serverCommon != null && serverCommon.Parent != null)
-                candidates.Add(Path.Combine(serverCommon.Parent.FullName, "appmanifest_" + appId + ".acf"));
+            DirectoryInfo common = Directory.GetParent(root);
+            if (common != null && common.Parent != null)
+                candidates.Add(Path.Combine(common.Parent.FullName, "appmanifest_" + appId + ".acf"));
             for (DirectoryInfo d = Directory.GetParent(root); d != null; d = d.Parent)
             {
                 candidates.Add(Path.Combine(d.FullName, "steamapps", "appmanifest_" + appId + ".acf"));

@@ -108,19 +108,19 @@ public static class RegistryMerge
             // Records each array's byte range so output can copy it unchanged before appending new
             // elements.
             Action<int, Action> arrays = (i, read) => { starts[i] = r.BaseStream.Position; read(); ends[i] = r.BaseStream.Position; };
-            Action read5Straight = () => { for (int i = 0; i < counts[4]; i++) Str(r); };
+            Action readTexts = () => { for (int i = 0; i < counts[4]; i++) Str(r); };
             // With the second tag-store magic, array 4 comes first with a 4-byte prefix. With the
             // first, it sits between arrays 3 and 5. Output mirrors this order.
             if (magic == 0x12345679)
             {
                 textPrefix = r.ReadBytes(4);
-                arrays(4, read5Straight);
+                arrays(4, readTexts);
             }
             arrays(0, () => Skip(r, 4L * counts[0]));
             arrays(1, () => { for (int i = 0; i < counts[1]; i++) Name(r, names); });
             arrays(2, () => Skip(r, 12L * counts[2]));
             arrays(3, () => { for (int i = 0; i < counts[3] * 3; i++) Name(r, names); });
-            if (magic == 0x12345678) arrays(4, read5Straight);
+            if (magic == 0x12345678) arrays(4, readTexts);
             arrays(5, () => Skip(r, 4L * counts[5]));
             arrays(6, () => Skip(r, 4L * counts[6]));
             arrays(7, () => Skip(r, counts[7]));

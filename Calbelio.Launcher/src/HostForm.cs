@@ -257,7 +257,7 @@ public sealed class HostForm : Form
                 ReleaseCapture();
                 // 0xA1 is WM_NCLBUTTONDOWN; sent with HTCAPTION it makes a press in the page drag
                 // the borderless window.
-                SendMessage(Handle, 0xA1, (nint)2, nint.Zero); // HTCAPTION
+                SendMessage(Handle, 0xA1, 2, nint.Zero); // HTCAPTION
             }
         };
         if (InvokeRequired) BeginInvoke(act); else act();
