@@ -247,10 +247,10 @@ namespace Calbelio.Launcher
             {
                 { "server", config.server },
                 { "curatorLabel", config.curatorLabel },
-                { "links", config.links == null ? new string[0] : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(config.links, (Link l) => l.title)) },
-                { "linksTr", config.links == null ? null : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(config.links, (Link l) => l.tr)) },
+                { "links", config.links == null ? new string[0] : config.links.Select(l => l.title).ToArray() },
+                { "linksTr", config.links == null ? null : config.links.Select(l => l.tr).ToArray() },
                 { "tr", config.tr },
-                { "modes", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(config.launch.modes, (LaunchMode m) => new Dictionary<string, object> { { "id", m.id }, { "title", m.title } })) },
+                { "modes", config.launch.modes.Select(m => new Dictionary<string, object> { { "id", m.id }, { "title", m.title } }).ToArray() },
                 { "defaultMode", config.launch.@default },
                 { "logs", config.logsUrl != null }
             };
@@ -540,9 +540,8 @@ namespace Calbelio.Launcher
                 // Paths under steamapps\common are tried first, then the rest in case-insensitive
                 // alphabetical order. The first that opens is chosen, and failures are logged and
                 // skipped.
-                foreach (string candidate in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(found.paths,
-                    (string x) => x.IndexOf("\\steamapps\\common\\", StringComparison.OrdinalIgnoreCase) < 0 ? 1 : 0),
-                        x => x, StringComparer.OrdinalIgnoreCase))
+                foreach (string candidate in found.paths.OrderBy(x => x.IndexOf("\\steamapps\\common\\", StringComparison.OrdinalIgnoreCase) < 0 ? 1 : 0)
+                    .ThenBy(x => x, StringComparer.OrdinalIgnoreCase))
                 {
                     try
                     {
@@ -671,7 +670,7 @@ namespace Calbelio.Launcher
                 return snap;
             }
             snap.installedVersion = installed.version;
-            snap.files = installed.files == null ? new string[0] : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(installed.files.Keys, (string k) => k));
+            snap.files = installed.files == null ? new string[0] : installed.files.Keys.OrderBy(k => k).ToArray();
             bool verified = false;
             // Any exception during verification counts as not verified, and the snapshot then
             // falls through to the missing, resync or modified checks.
@@ -870,8 +869,8 @@ namespace Calbelio.Launcher
                 L("Нет настроек сервера: проверь интернет и перезапусти лаунчер.", "No server settings: check your internet and restart the launcher.", "Sin ajustes del servidor: revisa tu internet y reinicia el launcher."));
             // A saved mode that the server no longer offers falls back to the server default.
             // First throws if the default id is missing from the modes list.
-            LaunchMode mode = System.Linq.Enumerable.FirstOrDefault(config.launch.modes, (LaunchMode m) => m.id == settings.mode)
-                ?? System.Linq.Enumerable.First(config.launch.modes, (LaunchMode m) => m.id == config.launch.@default);
+            LaunchMode mode = config.launch.modes.FirstOrDefault(m => m.id == settings.mode)
+                ?? config.launch.modes.First(m => m.id == config.launch.@default);
             GameLaunch.Start(game, mode.args);
             Log("SCUM запущен (" + mode.title + "). Сервер: " + (config.server.address ?? "—"));
             if (settings.after == "tray")
