@@ -188,6 +188,12 @@ namespace Calbelio.Launcher
             catch (NotSupportedException) { throw new InvalidDataException("Этот путь не поддерживается. Выберите папку SCUM кнопкой «Выбрать…»."); }
             catch (PathTooLongException) { throw new InvalidDataException("Путь слишком длинный. Выберите корневую папку SCUM."); }
         }
+        // A game root holds SCUM\Content\Paks and the client's or the server's exe.
+        internal static bool Installed(string r)
+        {
+            if (!Directory.Exists(Path.Combine(r, "SCUM", "Content", "Paks"))) return false;
+            return File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUM.exe")) || File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUMServer.exe"));
+        }
         // Подняться от выбранной папки к настоящей. Папку-ссылку сначала раскрываем.
         internal static string ClimbToRoot(string root)
         {
@@ -195,23 +201,18 @@ namespace Calbelio.Launcher
             try { if ((File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0) { FileSystemInfo target = Directory.ResolveLinkTarget(root, true); if (target != null && target.Exists) root = target.FullName; } }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
-            Func<string, bool> installed = delegate(string r)
-            {
-                if (!Directory.Exists(Path.Combine(r, "SCUM", "Content", "Paks"))) return false;
-                return File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUM.exe")) || File.Exists(Path.Combine(r, "SCUM", "Binaries", "Win64", "SCUMServer.exe"));
-            };
             DirectoryInfo d = new DirectoryInfo(root);
             // The search climbs at most five levels, so a selection deep inside the game folder
             // still finds the install root.
             for (int steps = 0; steps < 5 && d != null; steps++, d = d.Parent)
             {
-                try { if (installed(d.FullName)) return d.FullName; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                try { if (Installed(d.FullName)) return d.FullName; } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
             // Типичный выбор: библиотека или диск — ищем игру внутри.
             foreach (string relative in new[] { "SCUM", Path.Combine("steamapps", "common", "SCUM") })
             {
                 string candidate = Path.Combine(root, relative);
-                try { if (installed(candidate)) return Path.GetFullPath(candidate); }
+                try { if (Installed(candidate)) return Path.GetFullPath(candidate); }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
             }
